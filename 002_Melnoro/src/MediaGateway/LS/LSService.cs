@@ -109,7 +109,9 @@ namespace Melnoro.MediaGateway.LS
             // 
             // scLSService
             // 
-            this.scLSService.ServiceName = "melnoro_ls";
+            // Mono's ServiceController cannot take a name on Unix (it throws NotImplementedException).
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                this.scLSService.ServiceName = "melnoro_ls";
             // 
             // LSService
             // 
