@@ -8,6 +8,7 @@ namespace Melnoro.CertUtil.ServiceReference1 {
     public partial class ResolveUserRequest {
         
         [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://schemas.microsoft.com/OCS/AuthWebServices/", Order=0)]
+        [System.Xml.Serialization.XmlElementAttribute(Namespace="http://schemas.microsoft.com/OCS/AuthWebServices/")]
         public Melnoro.CertUtil.ServiceReference1.ResolveUserType ResolveUser;
     }
     
@@ -17,6 +18,7 @@ namespace Melnoro.CertUtil.ServiceReference1 {
     public partial class ResolveUserResponse {
         
         [System.ServiceModel.MessageBodyMemberAttribute(Name="ResolveUserResponse", Namespace="http://schemas.microsoft.com/OCS/AuthWebServices/", Order=0)]
+        [System.Xml.Serialization.XmlElementAttribute("ResolveUserResponse", Namespace="http://schemas.microsoft.com/OCS/AuthWebServices/")]
         public Melnoro.CertUtil.ServiceReference1.ResolveUserResponseType ResolveUserResponse1;
     }
     
@@ -26,6 +28,7 @@ namespace Melnoro.CertUtil.ServiceReference1 {
     public partial class GetAndPublishCertRequest {
         
         [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://schemas.microsoft.com/OCS/AuthWebServices/", Order=0)]
+        [System.Xml.Serialization.XmlElementAttribute(Namespace="http://schemas.microsoft.com/OCS/AuthWebServices/")]
         public Melnoro.CertUtil.ServiceReference1.GetAndPublishCertType GetAndPublishCert;
         
         public GetAndPublishCertRequest() {
@@ -42,6 +45,7 @@ namespace Melnoro.CertUtil.ServiceReference1 {
     public partial class GetAndPublishCertResponse {
         
         [System.ServiceModel.MessageBodyMemberAttribute(Name="GetAndPublishCertResponse", Namespace="http://schemas.microsoft.com/OCS/AuthWebServices/", Order=0)]
+        [System.Xml.Serialization.XmlElementAttribute("GetAndPublishCertResponse", Namespace="http://schemas.microsoft.com/OCS/AuthWebServices/")]
         public Melnoro.CertUtil.ServiceReference1.GetAndPublishCertResponseType GetAndPublishCertResponse1;
     }
     
