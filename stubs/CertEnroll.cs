@@ -83,6 +83,7 @@ namespace CERTENROLLLib
         {
             Key = new RSACryptoServiceProvider(Length, Parameters(CspProviderFlags.NoFlags));
             Key.PersistKeyInCsp = true;
+            // The provider makes its key on first use; this makes and stores it now.
             Key.ExportParameters(false);
         }
 
