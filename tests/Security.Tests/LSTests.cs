@@ -154,6 +154,7 @@ namespace Melnoro.Tests
             IPC.OnMessageEventHandler handler = (sender, message) => received = message;
             IPC.Message msg = new IPC.Message { guid = "g1", msgGuid = "m1", command = "GetCert" };
             msg.values["mresult"] = "Failed to get WebTicket";
+            msg.values["user"] = "j\u00f6rg@example.com";
             IPC.Start(this, "CON", new[] { "GetCert" });
             IPC.OnMessage += handler;
             try
@@ -165,7 +166,7 @@ namespace Melnoro.Tests
                 IPC.OnMessage -= handler;
             }
 
-            Assert.Equal(new[] { "post", "", "g1", "m1", "GetCert_Result", "mresult", "Failed to get WebTicket", "rvalue", "-1", "rstatus", "failed" }, calls[1]);
+            Assert.Equal(new[] { "post", "", "g1", "m1", "GetCert_Result", "mresult", "Failed to get WebTicket", "user", "j\u00f6rg@example.com", "rvalue", "-1", "rstatus", "failed" }, calls[1]);
             Assert.Equal(new[] { "log", "===========================" }, calls[2]);
             Assert.Equal("g1", received.guid);
             Assert.Equal("m1", received.msgGuid);

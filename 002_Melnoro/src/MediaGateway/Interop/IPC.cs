@@ -50,7 +50,9 @@ namespace Melnoro.MediaGateway.Interop
         /// </summary>
         private static string PtrToStringUtf8(IntPtr value)
         {
-            int length = Marshal.PtrToStringAnsi(value).Length;
+            int length = 0;
+            while (Marshal.ReadByte(value, length) != 0)
+                length++;
             if (length < 1)
                 return string.Empty;
 
