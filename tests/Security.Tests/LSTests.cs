@@ -133,6 +133,14 @@ namespace Melnoro.Tests
             }).ToArray());
             if (calls.Last()[0] == "post")
                 Marshal.GetDelegateForFunctionPointer(callback, typeof(Callback)).DynamicInvoke(sa, length, userData);
+            if (calls.Last()[0] == "send")
+            {
+                // The reply names its first key twice.
+                pointers[7] = pointers[5];
+                GCHandle reply = GCHandle.Alloc(pointers, GCHandleType.Pinned);
+                Marshal.GetDelegateForFunctionPointer(callback, typeof(Callback)).DynamicInvoke(reply.AddrOfPinnedObject(), length, userData);
+                reply.Free();
+            }
             return 7;
         }
 
@@ -172,6 +180,19 @@ namespace Melnoro.Tests
             Assert.Equal("m1", received.msgGuid);
             Assert.Equal("GetCert_Result", received.command);
             Assert.Equal(msg.values, received.values);
+        }
+
+        [Fact]
+        public void SendMsgLogsAReplyItCannotReadAndReturnsNull()
+        {
+            IPC.Message msg = new IPC.Message { guid = "g1", msgGuid = "m1", command = "GetCert" };
+            msg.values["fqdn"] = "localhost";
+            msg.values["pin"] = "1234";
+            IPC.Start(this, "CON", new[] { "GetCert" });
+
+            Assert.Null(IPC.SendMsg(msg, "peer"));
+            Assert.Equal(new[] { "send", "peer", "g1", "m1", "GetCert", "fqdn", "localhost", "pin", "1234" }, calls[1]);
+            Assert.StartsWith("System.ArgumentException", calls[2][1]);
         }
     }
 }

@@ -131,11 +131,19 @@ namespace Melnoro.MediaGateway.Interop
 
         /// <summary>
         /// Runs during the native send call and leaves the reply in a static field that SendMsg
-        /// reads once the call returns.
+        /// reads once the call returns. A reply that cannot be read is logged, so no exception
+        /// unwinds into the native caller.
         /// </summary>
         private static void ipcCallCallbackSend(IntPtr values, int valueCount, IntPtr userData)
         {
-            sendMessageResult = MessageFromArgs(values, valueCount);
+            try
+            {
+                sendMessageResult = MessageFromArgs(values, valueCount);
+            }
+            catch (Exception ex)
+            {
+                Log(ex.ToString());
+            }
         }
 
         /// <summary>
@@ -225,8 +233,8 @@ namespace Melnoro.MediaGateway.Interop
         }
 
         /// <summary>
-        /// Returns null if the native side never invokes the send callback. The result is shared
-        /// static state, so concurrent sends see each other's replies.
+        /// Returns null if the native side never invokes the send callback or its reply cannot be
+        /// read. The result is shared static state, so concurrent sends see each other's replies.
         /// </summary>
         public static Message SendMsg(Message msg, string target)
         {
