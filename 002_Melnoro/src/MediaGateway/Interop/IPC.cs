@@ -51,7 +51,7 @@ namespace Melnoro.MediaGateway.Interop
         private static string PtrToStringUtf8(IntPtr value)
         {
             int length = 0;
-            while (Marshal.ReadByte(value, length) != 0)
+            while (value != IntPtr.Zero && Marshal.ReadByte(value, length) != 0)
                 length++;
             if (length < 1)
                 return string.Empty;
@@ -164,16 +164,21 @@ namespace Melnoro.MediaGateway.Interop
 
                 // Pinned so the pointer array keeps its address for the whole native call.
                 GCHandle handle = GCHandle.Alloc(pointers, GCHandleType.Pinned);
-                result = module.Call(handle.AddrOfPinnedObject(), pointers.Length, cb, (IntPtr)33);
-
-                // The strings are freed only after Call returns, so native code must not keep
-                // them.
-                for (int i = 0; i < args.Length; i++)
+                try
                 {
-                    if (pointers[i] != IntPtr.Zero)
-                        Marshal.FreeHGlobal(pointers[i]);
+                    result = module.Call(handle.AddrOfPinnedObject(), pointers.Length, cb, (IntPtr)33);
                 }
-                handle.Free();
+                finally
+                {
+                    // The strings are freed only after Call returns or throws, so native code must
+                    // not keep them.
+                    for (int i = 0; i < args.Length; i++)
+                    {
+                        if (pointers[i] != IntPtr.Zero)
+                            Marshal.FreeHGlobal(pointers[i]);
+                    }
+                    handle.Free();
+                }
             }
             catch (Win32Exception ex)
             {
