@@ -199,7 +199,19 @@ namespace Melnoro.CertUtil
             Message requestMessage = Message.CreateMessage(MessageVersion.Soap11,
                  "http://docs.oasis-open.org/ws-sx/ws-trust/200512/RST/Issue",
                     rst);
-            Message responseMessage = client.IssueToken(requestMessage);
+            Message responseMessage;
+            try
+            {
+                responseMessage = client.IssueToken(requestMessage);
+            }
+            catch
+            {
+                // The factory aborts the channel it made; Mono's ClientBase.Abort would try to
+                // make that channel again and throw over the first exception.
+                client.ChannelFactory.Abort();
+                throw;
+            }
+            client.Close();
             if (responseMessage == null)
             {
                 Console.WriteLine("IssueToken failed");
@@ -356,7 +368,16 @@ namespace Melnoro.CertUtil
                     DeviceId = deviceid,
                     RequestSecurityToken1 = r
                 });
-                var response = channel.GetAndPublishCert(input);
+                GetAndPublishCertResponse response;
+                try
+                {
+                    response = channel.GetAndPublishCert(input);
+                }
+                catch
+                {
+                    c.ChannelFactory.Abort();
+                    throw;
+                }
                 if (response == null)
                 {
                     Console.WriteLine("no response");

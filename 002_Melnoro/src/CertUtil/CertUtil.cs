@@ -67,6 +67,7 @@ namespace Melnoro.CertUtil
             }
             catch (Exception ex)
             {
+                pri = null;
                 try
                 {
                     pri = CreatePK(identity, false);
@@ -215,7 +216,18 @@ namespace Melnoro.CertUtil
                 "http://docs.oasis-open.org/ws-sx/ws-trust/200512/RST/Issue",
                 (BodyWriter)rst);
 
-            System.ServiceModel.Channels.Message result = wt.IssueToken(sendMessage);
+            System.ServiceModel.Channels.Message result;
+            try
+            {
+                result = wt.IssueToken(sendMessage);
+            }
+            catch
+            {
+                // The factory aborts the channel it made; Mono's ClientBase.Abort would try to
+                // make that channel again and throw over the first exception.
+                wt.ChannelFactory.Abort();
+                throw;
+            }
 
             wt.Close();
 
@@ -444,8 +456,16 @@ namespace Melnoro.CertUtil
                     });
 
 
-                ServiceReference1.GetAndPublishCertResponse serviceResp =
-                    certprov.GetAndPublishCert(serviceReq);
+                ServiceReference1.GetAndPublishCertResponse serviceResp;
+                try
+                {
+                    serviceResp = certprov.GetAndPublishCert(serviceReq);
+                }
+                catch
+                {
+                    cp.ChannelFactory.Abort();
+                    throw;
+                }
 
                 if (serviceResp == null)
                 {
