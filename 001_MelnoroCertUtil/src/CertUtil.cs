@@ -29,16 +29,15 @@ namespace Melnoro.CertUtil
         /// </summary>
         private static CX509PrivateKey CreatePK(string identity, bool open)
         {
-            CX509PrivateKey gk = new CX509PrivateKeyClass();
+            CX509PrivateKey privateKey = new CX509PrivateKeyClass();
             CCspInformation ci = new CCspInformationClass();
             CCspInformations cis = new CCspInformationsClass();
-            CX500DistinguishedName subject = new CX500DistinguishedNameClass();
             ci.InitializeFromName("Microsoft Enhanced Cryptographic Provider v1.0");
             cis.Add(ci);
-            gk.ContainerName = identity;
-            gk.Length = 2048;
-            gk.KeySpec = X509KeySpec.XCN_AT_KEYEXCHANGE;
-            gk.KeyUsage = (X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_KEY_AGREEMENT_FLAG |
+            privateKey.ContainerName = identity;
+            privateKey.Length = 2048;
+            privateKey.KeySpec = X509KeySpec.XCN_AT_KEYEXCHANGE;
+            privateKey.KeyUsage = (X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_KEY_AGREEMENT_FLAG |
                 X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_PLAINTEXT_DECRYPTION_FLAG |
                 X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_DECRYPT_FLAG |
                 X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_SILENT_KEY_ACCESS_FLAG |
@@ -49,17 +48,17 @@ namespace Melnoro.CertUtil
                 X509PrivateKeyUsageFlags.XCN_NCRYPT_ALLOW_ALL_USAGES);
             // Export must be allowed because Main exports this key as a PRIVATEBLOB and then
             // imports it into an RSACryptoServiceProvider.
-            gk.ExportPolicy = X509PrivateKeyExportFlags.XCN_NCRYPT_ALLOW_EXPORT_FLAG;
-            gk.CspInformations = cis;
+            privateKey.ExportPolicy = X509PrivateKeyExportFlags.XCN_NCRYPT_ALLOW_EXPORT_FLAG;
+            privateKey.CspInformations = cis;
             if (open)
             {
-                gk.Open();
+                privateKey.Open();
             }
             else
             {
-                gk.Create();
+                privateKey.Create();
             }
-            return gk;
+            return privateKey;
         }
 
         private static string MakeCertRequest(string identity)
@@ -117,10 +116,8 @@ namespace Melnoro.CertUtil
             CAlternativeNames alts = new CAlternativeNamesClass();
             alts.Add(alt);
             ext.InitializeEncode(alts);
-            IX509Extension objEkuExt = objEku;
-            IX509Extension altNamesExt = ext;
-            objPkcs10.X509Extensions.Add((CX509Extension)objEkuExt);
-            objPkcs10.X509Extensions.Add((CX509Extension)altNamesExt);
+            objPkcs10.X509Extensions.Add((CX509Extension)objEku);
+            objPkcs10.X509Extensions.Add((CX509Extension)ext);
             objPkcs10.Encode();
             return objPkcs10.get_RawData(EncodingType.XCN_CRYPT_STRING_BASE64);
         }
@@ -173,10 +170,10 @@ namespace Melnoro.CertUtil
             GetWebTicket(string host, string context, string phone, string pin, string appliesTo)
         {
             // The binding is loaded by name from the application configuration.
-            CustomBinding bsicBinding = new CustomBinding("WebTicketServicePin");
-            EndpointAddress endpap = new EndpointAddress("https://" + host + ":443/WebTicket/WebTicketService.svc/pin");
-            WebTicketServiceClient client = new WebTicketServiceClient(bsicBinding,
-                endpap);
+            CustomBinding binding = new CustomBinding("WebTicketServicePin");
+            EndpointAddress address = new EndpointAddress("https://" + host + ":443/WebTicket/WebTicketService.svc/pin");
+            WebTicketServiceClient client = new WebTicketServiceClient(binding,
+                address);
             if (client == null || client.ClientCredentials == null || client.ClientCredentials.UserName == null)
             {
                 Console.WriteLine("Failed to initialize WebTicketService client");
@@ -187,14 +184,14 @@ namespace Melnoro.CertUtil
             string tokenType = "http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1";
             string requestType = "http://schemas.xmlsoap.org/ws/2005/02/trust/Issue";
             var keyType = "http://docs.oasis-open.org/ws-sx/ws-trust/200512/SymmetricKey";
-            // Must match the 256 passed to ComputeCombinedKey and the 32-byte entropy length.
-            var key_size = 256;
+            // The size in bits of the proof key; each side's entropy has as many bytes as the key.
+            var keySize = 256;
             var rngCsp = new RNGCryptoServiceProvider();
-            byte[] requestorEntropy = new byte[key_size / 8];
+            byte[] requestorEntropy = new byte[keySize / 8];
             rngCsp.GetNonZeroBytes(requestorEntropy);
             var token = new BinarySecretSecurityToken(requestorEntropy);
             var rst = new RequestSecurityToken(context, tokenType, requestType,
-                key_size, keyType, null, token, new EndpointAddress(appliesTo));
+                keySize, keyType, null, token, new EndpointAddress(appliesTo));
             // get response token
             Message requestMessage = Message.CreateMessage(MessageVersion.Soap11,
                  "http://docs.oasis-open.org/ws-sx/ws-trust/200512/RST/Issue",
@@ -220,7 +217,7 @@ namespace Melnoro.CertUtil
             // get issued token
             XmlReader xr = new XmlTextReader(new StringReader(responseMessage.ToString())) { DtdProcessing = DtdProcessing.Prohibit };
             XmlDocument samlToken = new XmlDocument();
-            WSSecurityTokenSerializer sts = new WSSecurityTokenSerializer();
+            WSSecurityTokenSerializer tokenSerializer = new WSSecurityTokenSerializer();
             SecurityKeyIdentifierClause attachedRef = null;
             SecurityKeyIdentifierClause unattachedRef = null;
             BinarySecretSecurityToken issuerEntropyToken = null;
@@ -245,19 +242,19 @@ namespace Melnoro.CertUtil
                 if (xr.LocalName == "RequestedAttachedReference")
                 {
                     xr.Read();
-                    attachedRef = sts.ReadKeyIdentifierClause(xr);
+                    attachedRef = tokenSerializer.ReadKeyIdentifierClause(xr);
                     xr.ReadEndElement();
                 }
                 if (xr.LocalName == "RequestedUnattachedReference")
                 {
                     xr.Read();
-                    unattachedRef = sts.ReadKeyIdentifierClause(xr);
+                    unattachedRef = tokenSerializer.ReadKeyIdentifierClause(xr);
                     xr.ReadEndElement();
                 }
                 if (xr.LocalName == "Entropy")
                 {
                     xr.Read();
-                    issuerEntropyToken = (BinarySecretSecurityToken)sts.ReadToken(xr, null);
+                    issuerEntropyToken = (BinarySecretSecurityToken)tokenSerializer.ReadToken(xr, null);
                     xr.ReadEndElement();
                 }
             }
@@ -280,7 +277,7 @@ namespace Melnoro.CertUtil
             var notBefore = DateTime.Parse(notBeforeAttribute.Value, System.Globalization.CultureInfo.InvariantCulture);
             var notOnOrAfter = DateTime.Parse(notOnOrAfterAttribute.Value, System.Globalization.CultureInfo.InvariantCulture);
             // compute combined key
-            var key = new BinarySecretSecurityToken(ComputeCombinedKey(requestorEntropy, issuerEntropyToken.GetKeyBytes(), 256));
+            var key = new BinarySecretSecurityToken(ComputeCombinedKey(requestorEntropy, issuerEntropyToken.GetKeyBytes(), keySize));
             // The combined key becomes the proof key the channel signs with, and the SAML
             // conditions bound the token's lifetime.
             return new GenericXmlSecurityToken(samlToken.DocumentElement, key, notBefore, notOnOrAfter, attachedRef, unattachedRef, null);
@@ -322,16 +319,16 @@ namespace Melnoro.CertUtil
                     Console.WriteLine("Failed to get WebTicket");
                     return -1;
                 }
-                var bsciBinding = new CustomBinding("CertProvisioningServiceWebTicketProof_SHA1");
-                var endpap = new EndpointAddress("https://" + host + "/CertProv/CertProvisioningService.svc/WebTicket_Proof_SHA1");
-                var c = new CertProvisioningServiceClient(bsciBinding, endpap);
-                if (c == null || c.ChannelFactory == null)
+                var binding = new CustomBinding("CertProvisioningServiceWebTicketProof_SHA1");
+                var address = new EndpointAddress("https://" + host + "/CertProv/CertProvisioningService.svc/WebTicket_Proof_SHA1");
+                var client = new CertProvisioningServiceClient(binding, address);
+                if (client == null || client.ChannelFactory == null)
                 {
                     Console.WriteLine("Failed to ctrate CertProvision client");
                     return -1;
                 }
                 // Calls on this channel are secured with the issued web ticket and its proof key.
-                var channel = c.ChannelFactory.CreateChannelWithIssuedToken(token, endpap);
+                var channel = client.ChannelFactory.CreateChannelWithIssuedToken(token, address);
                 if (channel == null)
                 {
                     Console.WriteLine("Failed to create channel");
@@ -358,15 +355,15 @@ namespace Melnoro.CertUtil
                 reqSecToken.ValueType = "http://schemas.microsoft.com/OCS/AuthWebServices.xsd#PKCS10";
                 reqSecToken.Id = Guid.NewGuid().ToString();
                 reqSecToken.Value = requestBody;
-                var r = new RequestSecurityTokenType();
-                r.RequestType = RequestTypeEnum1.httpdocsoasisopenorgwssxwstrust200512Issue;
-                r.TokenType = TokenTypeEnum1.httpdocsoasisopenorgwss200401oasis200401wssx509tokenprofile10X509v3;
-                r.BinarySecurityToken = reqSecToken;
+                var rst = new RequestSecurityTokenType();
+                rst.RequestType = RequestTypeEnum1.httpdocsoasisopenorgwssxwstrust200512Issue;
+                rst.TokenType = TokenTypeEnum1.httpdocsoasisopenorgwss200401oasis200401wssx509tokenprofile10X509v3;
+                rst.BinarySecurityToken = reqSecToken;
                 var input = new GetAndPublishCertRequest(new GetAndPublishCertType()
                 {
                     Entity = identity,
                     DeviceId = deviceid,
-                    RequestSecurityToken1 = r
+                    RequestSecurityToken1 = rst
                 });
                 GetAndPublishCertResponse response;
                 try
@@ -375,7 +372,7 @@ namespace Melnoro.CertUtil
                 }
                 catch
                 {
-                    c.ChannelFactory.Abort();
+                    client.ChannelFactory.Abort();
                     throw;
                 }
                 if (response == null)
