@@ -153,9 +153,7 @@ namespace CERTENROLLLib
 
     public class CAlternativeNames : List<CAlternativeName> { }
 
-    public interface IX509Extension { }
-
-    public class CX509Extension : IX509Extension
+    public class CX509Extension
     {
         internal DerObjectIdentifier ObjectId { get; set; }
         internal Asn1Encodable Value { get; set; }

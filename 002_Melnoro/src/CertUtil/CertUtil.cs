@@ -31,7 +31,6 @@ namespace Melnoro.CertUtil
             CX509PrivateKey pri = new CX509PrivateKeyClass();
             CCspInformation CI = new CCspInformationClass();
             CCspInformations CIs = new CCspInformationsClass();
-            CX500DistinguishedName reqDN = new CX500DistinguishedNameClass();
             CI.InitializeFromName("Microsoft Enhanced Cryptographic Provider v1.0");
             CIs.Add(CI);
             pri.ContainerName = identity;
@@ -113,12 +112,8 @@ namespace Melnoro.CertUtil
             Names.Add(sName);
             altName.InitializeEncode(Names);
 
-            IX509Extension ext, ext1;
-            ext = (IX509Extension)eku;
-            ext1 = (IX509Extension)altName;
-
-            req.X509Extensions.Add((CX509Extension)ext);
-            req.X509Extensions.Add((CX509Extension)ext1);
+            req.X509Extensions.Add((CX509Extension)eku);
+            req.X509Extensions.Add((CX509Extension)altName);
             req.Encode();
             // This base64 PKCS#10 text is sent unchanged as the BinarySecurityToken value.
             return req.get_RawData(EncodingType.XCN_CRYPT_STRING_BASE64);
@@ -157,14 +152,14 @@ namespace Melnoro.CertUtil
                 src.CopyTo(dst, 0);
                 issuerEntropy.CopyTo(dst, src.Length);
                 algorithm.Initialize();
-                byte[] buffer5 = algorithm.ComputeHash(dst);
-                for (int i = 0; i < buffer5.Length; i++)
+                byte[] hash = algorithm.ComputeHash(dst);
+                for (int i = 0; i < hash.Length; i++)
                 {
                     if (index >= buffer.Length)
                     {
                         break;
                     }
-                    buffer[index++] = buffer5[i];
+                    buffer[index++] = hash[i];
                 }
             }
             return buffer;
@@ -172,7 +167,6 @@ namespace Melnoro.CertUtil
 
         private static SecurityToken GetWebTicket(string host, string context, string phone, string pin, string appliesTo)
         {
-            SecurityToken token = null;
             // The binding settings come from the configuration entry with this name.
             System.ServiceModel.Channels.CustomBinding binding = new System.ServiceModel.Channels.CustomBinding("WebTicketServicePin");
             EndpointAddress address = new EndpointAddress("https://" + host + ":443/WebTicket/WebTicketService.svc/pin");
@@ -191,7 +185,7 @@ namespace Melnoro.CertUtil
             string tokenType = "http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1";
             string requestType = "http://schemas.xmlsoap.org/ws/2005/02/trust/Issue";
 
-            string type = "http://docs.oasis-open.org/ws-sx/ws-trust/200512/SymmetricKey";
+            string keyType = "http://docs.oasis-open.org/ws-sx/ws-trust/200512/SymmetricKey";
             int keySize = 256;
 
             // Entropy is optional. If you need you can include your own entropy.
@@ -206,7 +200,7 @@ namespace Melnoro.CertUtil
             RequestSecurityToken rst = new RequestSecurityToken(context,
                                                                 tokenType, requestType,
                                                                 keySize,
-                                                                type,
+                                                                keyType,
                                                                 null, entropy,
                                                                 new EndpointAddress(appliesTo)
                                                                 );
@@ -214,7 +208,7 @@ namespace Melnoro.CertUtil
             System.ServiceModel.Channels.Message sendMessage = System.ServiceModel.Channels.Message.CreateMessage(
                 MessageVersion.Soap11,
                 "http://docs.oasis-open.org/ws-sx/ws-trust/200512/RST/Issue",
-                (BodyWriter)rst);
+                rst);
 
             System.ServiceModel.Channels.Message result;
             try
@@ -243,7 +237,7 @@ namespace Melnoro.CertUtil
             WSSecurityTokenSerializer tokenSerializer = new WSSecurityTokenSerializer();
             SecurityKeyIdentifierClause requestedAttachedReference = null;
             SecurityKeyIdentifierClause requestedUnattachedReference = null;
-            BinarySecretSecurityToken requestorEntropy = null;
+            BinarySecretSecurityToken issuerEntropy = null;
 
             // Each matched element is entered, its content read and its end tag consumed. The
             // following checks in the same pass then test the reader's new position.
@@ -281,7 +275,7 @@ namespace Melnoro.CertUtil
                 if (reader.LocalName == "Entropy")
                 {
                     reader.Read();
-                    requestorEntropy = (BinarySecretSecurityToken)tokenSerializer.ReadToken(reader, null);
+                    issuerEntropy = (BinarySecretSecurityToken)tokenSerializer.ReadToken(reader, null);
                     reader.ReadEndElement();
                 }
             }
@@ -311,14 +305,12 @@ namespace Melnoro.CertUtil
             DateTime validTo = DateTime.Parse(notOnOrAfterAttr.Value, CultureInfo.InvariantCulture);
 
             // Use request and response entropies to derive the SAML 1.1 key
-            BinarySecretSecurityToken newEntps = new BinarySecretSecurityToken(ComputeCombinedKey(ownEntropy, requestorEntropy.GetKeyBytes(), 256));
+            BinarySecretSecurityToken proofKey = new BinarySecretSecurityToken(ComputeCombinedKey(ownEntropy, issuerEntropy.GetKeyBytes(), keySize));
             // The proof key combines our 32 random bytes with the Entropy sent back by the
-            // service, which is held in the variable named requestorEntropy. The provisioning
-            // channel signs with this key, so the service must derive the same bytes. The response
-            // must carry an Entropy element; otherwise GetKeyBytes throws and the caller logs a
-            // web ticket failure.
-            token = new GenericXmlSecurityToken(responseDoc.DocumentElement, newEntps, validFrom, validTo, requestedAttachedReference, requestedUnattachedReference, null);
-            return token;
+            // service. The provisioning channel signs with this key, so the service must derive
+            // the same bytes. The response must carry an Entropy element; otherwise GetKeyBytes
+            // throws and the caller logs a web ticket failure.
+            return new GenericXmlSecurityToken(responseDoc.DocumentElement, proofKey, validFrom, validTo, requestedAttachedReference, requestedUnattachedReference, null);
         }
 
         private static void Log(string message)
@@ -430,14 +422,14 @@ namespace Melnoro.CertUtil
                 }
 
 
-                ServiceReference1.BinarySecurityTokenType binsectokentmp =
+                ServiceReference1.BinarySecurityTokenType binSecToken =
                     new ServiceReference1.BinarySecurityTokenType();
-                binsectokentmp.EncodingType =
+                binSecToken.EncodingType =
                     "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd#Base64Binary";
-                binsectokentmp.ValueType =
+                binSecToken.ValueType =
                     "http://schemas.microsoft.com/OCS/AuthWebServices.xsd#PKCS10";
-                binsectokentmp.Id = Guid.NewGuid().ToString();
-                binsectokentmp.Value = csr;
+                binSecToken.Id = Guid.NewGuid().ToString();
+                binSecToken.Value = csr;
 
                 ServiceReference1.RequestSecurityTokenType reqsectok =
                     new ServiceReference1.RequestSecurityTokenType();
@@ -445,7 +437,7 @@ namespace Melnoro.CertUtil
                     ServiceReference1.RequestTypeEnum1.httpdocsoasisopenorgwssxwstrust200512Issue;
                 reqsectok.TokenType =
                     ServiceReference1.TokenTypeEnum1.httpdocsoasisopenorgwss200401oasis200401wssx509tokenprofile10X509v3;
-                reqsectok.BinarySecurityToken = binsectokentmp;
+                reqsectok.BinarySecurityToken = binSecToken;
 
                 ServiceReference1.GetAndPublishCertRequest serviceReq =
                     new ServiceReference1.GetAndPublishCertRequest(new ServiceReference1.GetAndPublishCertType()
@@ -508,8 +500,8 @@ namespace Melnoro.CertUtil
 
                 // The issued certificate arrives without a private key. The key made for the
                 // request is exported and imported into a CSP container so the stored certificate
-                // can use it. input is reused to hold that base64 blob.
-                input = pri.Export("PRIVATEBLOB", EncodingType.XCN_CRYPT_STRING_BASE64);
+                // can use it.
+                string privateKeyBlob = pri.Export("PRIVATEBLOB", EncodingType.XCN_CRYPT_STRING_BASE64);
 
                 X509Certificate2 certificate = new X509Certificate2(rawData);
 
@@ -518,7 +510,7 @@ namespace Melnoro.CertUtil
                 csp.KeyContainerName = identity;
                 RSACryptoServiceProvider provider = new RSACryptoServiceProvider(csp);
 
-                provider.ImportCspBlob(Convert.FromBase64String(input));
+                provider.ImportCspBlob(Convert.FromBase64String(privateKeyBlob));
                 certificate.PrivateKey = provider;
 
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
