@@ -184,7 +184,7 @@ namespace Melnoro.CertUtil
             string tokenType = "http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1";
             string requestType = "http://schemas.xmlsoap.org/ws/2005/02/trust/Issue";
             var keyType = "http://docs.oasis-open.org/ws-sx/ws-trust/200512/SymmetricKey";
-            // The size in bits of the proof key; each side's entropy has as many bytes as the key.
+            // The proof key's size in bits; our entropy is as long as the key.
             var keySize = 256;
             var rngCsp = new RNGCryptoServiceProvider();
             byte[] requestorEntropy = new byte[keySize / 8];
@@ -407,14 +407,14 @@ namespace Melnoro.CertUtil
                 var certBytes = Convert.FromBase64String(certResponse);
                 // The exported key has to be the one the request was built from, or it will not
                 // match the public key in the issued certificate.
-                var bytes = pri.Export("PRIVATEBLOB", EncodingType.XCN_CRYPT_STRING_BASE64);
+                var privateKeyBlob = pri.Export("PRIVATEBLOB", EncodingType.XCN_CRYPT_STRING_BASE64);
                 var netCert = new X509Certificate2(certBytes);
                 // Uses the same container name that CreatePK used for the key.
                 var rsa = new RSACryptoServiceProvider(new CspParameters()
                 {
                     KeyContainerName = identity
                 });
-                rsa.ImportCspBlob(Convert.FromBase64String(bytes));
+                rsa.ImportCspBlob(Convert.FromBase64String(privateKeyBlob));
                 netCert.PrivateKey = rsa;
                 var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 // The certificate goes into the current user's personal store together with its
