@@ -1,7 +1,7 @@
 // Stand-in for CERTENROLLLib, the interop library of Windows' certificate enrolment COM objects
-// (CertEnroll), which Mono does not have. It holds only the types and members that the two
-// CertUtil files call. Keys are real RSA keys kept in the CSP key container that ContainerName
-// names, and the PKCS#10 request is encoded and signed with BouncyCastle.
+// (CertEnroll), which Mono does not have. It holds only the types and members that Program.cs
+// and CertUtil.cs in src/CertUtil call. Keys are real RSA keys kept in the CSP key container that
+// ContainerName names, and the PKCS#10 request is encoded and signed with BouncyCastle.
 using System;
 using System.Collections.Generic;
 using System.Linq;
